@@ -37,6 +37,7 @@ namespace Autosar_Config_Parsing_Fixing.Tests
                 "<CONSTANT-MEMORYS/><DATA-TYPE-MAPPING-REFS/><PER-INSTANCE-MEMORYS>" +
                 PerInstanceMemory("", "uint8") +
                 PerInstanceMemory("<IMPLEMENTATION-DATA-TYPE-REF DEST=\"IMPLEMENTATION-DATA-TYPE\">/Other/uint16</IMPLEMENTATION-DATA-TYPE-REF>", "uint16") +
+                "<PER-INSTANCE-MEMORY><TYPE-DEFINITION>uint32</TYPE-DEFINITION></PER-INSTANCE-MEMORY>" +
                 "</PER-INSTANCE-MEMORYS><NV-BLOCK-NEEDS/><NV-BLOCK-NEEDS><RESTORE-AT-START>false</RESTORE-AT-START></NV-BLOCK-NEEDS>" +
                 "<MINIMUM-START-INTERVAL>10</MINIMUM-START-INTERVAL><ALIVE-TIMEOUT>5</ALIVE-TIMEOUT>"));
             Write(workspace, "DEFR", "datatype_AVS", "<CONSTANT-SPECIFICATION-MAPPING-SET/>");
@@ -88,6 +89,15 @@ namespace Autosar_Config_Parsing_Fixing.Tests
             Assert.Equal("/DEFR_Code_datatype_AVS_pkg/DEFR_Code_datatype_AVS_MappingSet", refs.Value);
             Assert.Single(behaviour.Document.Descendants(ns + "CONSTANT-VALUE-MAPPING-REFS"));
             Assert.Empty(Behaviour("GHIR").Elements(ns + "CONSTANT-VALUE-MAPPING-REFS"));
+        }
+
+        [Fact]
+        public void SecondRunAddsNoMoreMappingRefs()
+        {
+            string workspace = MakeWorkspace();
+            Run(workspace);
+            foreach (string component in new[] { "ABCR", "DEFR" })
+                Assert.Single(XDocument.Load(Path.Combine(workspace, "ASW", "SWC", component, component + "_Code_component.arxml")).Descendants(ns + "CONSTANT-VALUE-MAPPING-REFS"));
         }
 
         [Fact]

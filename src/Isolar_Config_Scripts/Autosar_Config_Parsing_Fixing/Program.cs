@@ -91,7 +91,7 @@ namespace Isolar_workspace_Preprocessing
                 XDocument doc = XDocument.Load(file);
                 XElement root = doc.Root;
                 IEnumerable<XElement> xlm_elements = doc.Elements().DescendantNodes().OfType<XElement>();
-                bool done = false;
+                bool done = doc.Descendants().Any(n => n.Name.LocalName == "CONSTANT-VALUE-MAPPING-REFS");
                 foreach (XElement xlm in xlm_elements)
                 {
                     if (xlm.Name.ToString().Contains("ALIVE-TIMEOUT"))
@@ -155,8 +155,8 @@ namespace Isolar_workspace_Preprocessing
                                 foreach (XElement per_instance_element in block_info)
                                 {
                                     Console.WriteLine(per_instance_element.Name);
-                                    var  implReference_element = per_instance_element.Element("{http://autosar.org/schema/r4.0}SW-DATA-DEF-PROPS").Element("{http://autosar.org/schema/r4.0}SW-DATA-DEF-PROPS-VARIANTS").Element("{http://autosar.org/schema/r4.0}SW-DATA-DEF-PROPS-CONDITIONAL").Element("{http://autosar.org/schema/r4.0}IMPLEMENTATION-DATA-TYPE-REF");
-                                    var dataProps_element = per_instance_element.Element("{http://autosar.org/schema/r4.0}SW-DATA-DEF-PROPS").Element("{http://autosar.org/schema/r4.0}SW-DATA-DEF-PROPS-VARIANTS").Element("{http://autosar.org/schema/r4.0}SW-DATA-DEF-PROPS-CONDITIONAL"); 
+                                    var  implReference_element = per_instance_element.Element("{http://autosar.org/schema/r4.0}SW-DATA-DEF-PROPS")?.Element("{http://autosar.org/schema/r4.0}SW-DATA-DEF-PROPS-VARIANTS")?.Element("{http://autosar.org/schema/r4.0}SW-DATA-DEF-PROPS-CONDITIONAL")?.Element("{http://autosar.org/schema/r4.0}IMPLEMENTATION-DATA-TYPE-REF");
+                                    var dataProps_element = per_instance_element.Element("{http://autosar.org/schema/r4.0}SW-DATA-DEF-PROPS")?.Element("{http://autosar.org/schema/r4.0}SW-DATA-DEF-PROPS-VARIANTS")?.Element("{http://autosar.org/schema/r4.0}SW-DATA-DEF-PROPS-CONDITIONAL"); 
                                     var type_definition = per_instance_element.Element("{http://autosar.org/schema/r4.0}TYPE-DEFINITION");
 
                                     if (implReference_element == null)
@@ -196,7 +196,7 @@ namespace Isolar_workspace_Preprocessing
                             if (xlm.Name.ToString().Contains("CONSTANT-MEMORYS"))
                             {
                                 XElement element1 = xlm;
-                                if (element1 != null)
+                                if (element1 != null && done == false)
                                 {
                                     element1.AddAfterSelf(xmlAfter);
                                     Console.WriteLine(" added Constant Mapping Set");
