@@ -53,7 +53,6 @@ namespace Isolar_workspace_Preprocessing
                 MatchCollection m = rx.Matches(dataFile);
                 string component_name = m[0].Value;
                 XDocument doc = XDocument.Load(dataFile);
-                XElement root = doc.Root;
 
                 IEnumerable<XElement> xlm_elements = doc.Elements().DescendantNodes().OfType<XElement>();
                 foreach (XElement xlm in xlm_elements)
@@ -64,9 +63,7 @@ namespace Isolar_workspace_Preprocessing
                     if (xlm.Name.ToString().Contains("ELEMENTS"))
                     {
 
-                        XElement mapSet = xlm;
-                        bool hasElements = mapSet.HasElements;
-                        if (hasElements == true)
+                        if (xlm.HasElements)
                         {
                             Console.WriteLine(component_name);
                             MappedComponents.Add(component_name);
@@ -89,7 +86,6 @@ namespace Isolar_workspace_Preprocessing
                 MatchCollection m = rx.Matches(file);
                 string component_name = m[0].Value;
                 XDocument doc = XDocument.Load(file);
-                XElement root = doc.Root;
                 IEnumerable<XElement> xlm_elements = doc.Elements().DescendantNodes().OfType<XElement>();
                 bool done = doc.Descendants().Any(n => n.Name.LocalName == "CONSTANT-VALUE-MAPPING-REFS");
                 foreach (XElement xlm in xlm_elements)
@@ -149,7 +145,7 @@ namespace Isolar_workspace_Preprocessing
                             if (block.Name.ToString().Contains("PER-INSTANCE-MEMORYS"))
                             {
 
-                                IEnumerable<XElement> block_info = block.Elements().OfType<XElement>();
+                                IEnumerable<XElement> block_info = block.Elements();
 
 
                                 foreach (XElement per_instance_element in block_info)
@@ -195,31 +191,26 @@ namespace Isolar_workspace_Preprocessing
                             xmlAfter.Add(result);
                             if (xlm.Name.ToString().Contains("CONSTANT-MEMORYS"))
                             {
-                                XElement element1 = xlm;
-                                if (element1 != null && done == false)
+                                if (done == false)
                                 {
-                                    element1.AddAfterSelf(xmlAfter);
+                                    xlm.AddAfterSelf(xmlAfter);
                                     Console.WriteLine(" added Constant Mapping Set");
                                     done  = true;
                                 }
                             }
                             if (xlm.Name.ToString().Contains("DATA-TYPE-MAPPING-REFS"))
                             {
-                                XElement element2 = xlm;
-                                XElement element3 = element2.Parent;
+                                XElement element3 = xlm.Parent;
                                 
-                                if (element2 != null)
+                                if (element3.Name.ToString().Contains("PARAMETER-SW-COMPONENT-TYPE") == true)
                                 {
-                                    if (element3.Name.ToString().Contains("PARAMETER-SW-COMPONENT-TYPE") == true)
-                                    {
-                                        continue;
-                                    }
-                                    if (done == false)
-                                    {
-                                        Console.WriteLine("Found");
-                                        element2.AddBeforeSelf(xmlAfter);
-                                        Console.WriteLine(" added Constant Mapping Set");
-                                    }
+                                    continue;
+                                }
+                                if (done == false)
+                                {
+                                    Console.WriteLine("Found");
+                                    xlm.AddBeforeSelf(xmlAfter);
+                                    Console.WriteLine(" added Constant Mapping Set");
                                 }
                             }
                         }
