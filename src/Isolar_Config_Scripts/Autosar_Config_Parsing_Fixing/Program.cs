@@ -22,8 +22,8 @@ namespace Isolar_workspace_Preprocessing
             files.AddRange(arrFileSystemEntries);
 
             //Process sub-dirs
-            string[] arrOfFiles = Directory.GetDirectories(rootDirectory);
-            foreach (var item in arrOfFiles)
+            string[] arrOfDirectories = Directory.GetDirectories(rootDirectory);
+            foreach (var item in arrOfDirectories)
             {
 
                 var fileList = GetFilesRecursively(item, extension);
@@ -200,9 +200,9 @@ namespace Isolar_workspace_Preprocessing
                             }
                             if (xlm.Name.ToString().Contains("DATA-TYPE-MAPPING-REFS"))
                             {
-                                XElement element3 = xlm.Parent;
+                                XElement parent_element = xlm.Parent;
                                 
-                                if (element3.Name.ToString().Contains("PARAMETER-SW-COMPONENT-TYPE") == true)
+                                if (parent_element.Name.ToString().Contains("PARAMETER-SW-COMPONENT-TYPE"))
                                 {
                                     continue;
                                 }
